@@ -19,7 +19,7 @@ Console.WriteLine("Placing " + world.Piece.name + " ...");
 world.Player.UpdatePlacement(true, 1 / 60f);
 Engine.RunFrame();
 
-var placed = UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).FirstOrDefault(p => p.name == world.Piece.name + "(Clone)");
+var placed = world.Placed();
 Console.WriteLine("Placed: " + (placed == null ? "no" : placed.m_cheated ? "yes (cheated)" : "yes"));
 Console.WriteLine("Carried: " + World.Contents(world.Player.GetInventory()));
 foreach (var chest in world.Chests)

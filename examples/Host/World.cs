@@ -114,6 +114,10 @@ public sealed class World
         return new GameObject("MagicHammer").AddComponent<MagicHammer.Plugin>();
     }
 
+    /// <summary>The piece that a placement spawned, or null.</summary>
+    public Piece Placed() =>
+        UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).FirstOrDefault(p => p.name == Piece.name + "(Clone)");
+
     /// <summary>What one inventory holds, as "Wood x5, Stone x2".</summary>
     public static string Contents(Inventory inventory) =>
         string.Join(", ", inventory.GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack + (i.m_cheated ? " (cheated)" : "")));
