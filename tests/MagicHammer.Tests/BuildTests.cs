@@ -60,6 +60,20 @@ public class BuildTests : PluginTest
     }
 
     [Fact]
+    public void StockThatChangedSinceTheCountWithdrawsNothingAndSaysSo()
+    {
+        Load(null, World2);
+        Assert.Equal("75/10", Slot());
+        World.Chests[1].m_inUse = true;
+        World.Chests[0].GetInventory().GetAllItems()[0].m_stack = 1;
+        World.Player.UpdatePlacement(true, 0);
+        Assert.Null(World.Placed());
+        Assert.Equal("Wood x5, Stone x4", Carried);
+        Assert.Equal("Wood x1", Chest(0));
+        Assert.Contains("Magic Hammer: materials unavailable (chest busy, protected, out of range or stock changed).", Output.ToString());
+    }
+
+    [Fact]
     public void AChestOwnedByAnotherGivesTheAccessMessage()
     {
         Load(null, "--other-chest", "piece_chest@4:Wood:30", "--build", "Wood:10");
