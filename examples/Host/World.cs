@@ -76,7 +76,7 @@ public sealed class World
     }
 
     /// <summary>A new stack of an item, making its material prefab on first use.</summary>
-    public ItemDrop.ItemData Stack(string name, int count)
+    ItemDrop.ItemData Stack(string name, int count)
     {
         var shared = (Items.TryGetValue(name, out var prefab) ? prefab.GetComponent<ItemDrop>() : Prefab(name, "$item_" + name.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Material)).m_itemData;
         return new ItemDrop.ItemData { m_shared = shared.m_shared, m_dropPrefab = shared.m_dropPrefab, m_stack = count };
@@ -87,7 +87,7 @@ public sealed class World
         list.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(entry => entry.Split(':')).Select(p => Stack(p[0], int.Parse(p[1]))).ToList();
 
     /// <summary>A player-built chest from "piece_chest@12:Wood:40", that many metres from the player.</summary>
-    public Container Chest(long owner, string spec)
+    Container Chest(long owner, string spec)
     {
         int colon = spec.IndexOf(':');
         var head = (colon < 0 ? spec : spec[..colon]).Split('@');

@@ -48,7 +48,7 @@ public sealed class ItemDrop : MonoBehaviour
 
     public sealed class ItemData
     {
-        public enum ItemType { None, Material, Consumable, Tool }
+        public enum ItemType { None, Material, Tool }
 
         public sealed class SharedData
         {
@@ -155,7 +155,6 @@ public sealed class PrivateArea : MonoBehaviour
 public sealed class Inventory
 {
     readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-    public Action m_onChanged;
 
     /// <summary>The live list of stacks.</summary>
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
@@ -175,7 +174,8 @@ public sealed class Inventory
         return true;
     }
 
-    public void Changed(bool changed, bool sync) { m_onChanged?.Invoke(); }
+    /// <summary>Tells the inventory's views that it changed; nothing here listens.</summary>
+    public void Changed(bool changed, bool sync) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ItemCheated(Piece.Requirement[] requirements, int qualityLevel, bool matchWorldLevel) =>

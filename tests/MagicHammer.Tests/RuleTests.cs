@@ -40,6 +40,7 @@ public class RuleTests : PluginTest
         Assert.Equal(0, ChestWood("", w => w.Chests[0].GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_inUse, 1)));
         Assert.Equal(0, ChestWood("", w => new GameObject("guard_stone").AddComponent<PrivateArea>().transform.position = w.Chests[0].transform.position));
         Assert.Equal(0, ChestWood("", w => w.Chests[0].GetComponent<Piece>().m_creator = 0));
+        Assert.Equal(0, ChestWood("", w => w.Chests[0].GetComponent<ZNetView>().m_zdo = null));
         Assert.Equal(0, ChestWood("", w => Game.m_worldLevel = w.Player.GetInventory().GetAllItems()[0].m_worldLevel = 1));
     }
 
