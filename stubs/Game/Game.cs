@@ -159,7 +159,7 @@ public sealed class Inventory
     /// <summary>The live list of stacks.</summary>
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
-    IEnumerable<ItemDrop.ItemData> Matching(string name, int quality, bool matchWorldLevel) =>
+    internal IEnumerable<ItemDrop.ItemData> Matching(string name, int quality, bool matchWorldLevel) =>
         m_inventory.Where(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality) && (!matchWorldLevel || i.m_worldLevel >= Game.m_worldLevel));
 
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) => Matching(name, quality, matchWorldLevel).Sum(i => i.m_stack);
@@ -261,7 +261,7 @@ public sealed class Player : Humanoid
         foreach (var req in requirements.Where(r => r.m_resItem != null))
         {
             int left = req.GetAmount(qualityLevel) * multiplier;
-            foreach (var item in m_inventory.GetAllItems().Where(i => i.m_shared.m_name == req.m_resItem.m_itemData.m_shared.m_name && (itemQuality < 0 || i.m_quality == itemQuality)).ToArray())
+            foreach (var item in m_inventory.Matching(req.m_resItem.m_itemData.m_shared.m_name, itemQuality, false).ToArray())
             {
                 int take = Math.Min(left, item.m_stack);
                 if (take > 0) m_inventory.RemoveItem(item, take);

@@ -40,7 +40,7 @@ namespace ReliableCrafting
         /// </summary>
         public static bool RequestChestAccess(Container chest, Player player, float radius)
         {
-            if ((chest.transform.position - player.transform.position).sqrMagnitude > radius * radius) return false;
+            if (!Hooks.Within(chest, player, radius)) return false;
             chest.GetComponent<ZNetView>().GetZDO().SetOwner(player.GetPlayerID());
             return true;
         }
@@ -50,6 +50,9 @@ namespace ReliableCrafting
     {
         public const float Radius = 30f;
 
+        internal static bool Within(Container chest, Player player, float radius) =>
+            (chest.transform.position - player.transform.position).sqrMagnitude <= radius * radius;
+
         /// <summary>The carried count, plus, for crafting, the stock of the chests within Radius of the local player.</summary>
         public static int UiCount(Inventory inventory, string name, int quality, bool worldLevel, bool craft)
         {
@@ -57,7 +60,7 @@ namespace ReliableCrafting
             var player = Player.m_localPlayer;
             if (!craft || player == null) return count;
             return count + Object.FindObjectsByType<Container>(FindObjectsSortMode.None)
-                .Where(c => (c.transform.position - player.transform.position).sqrMagnitude <= Radius * Radius)
+                .Where(c => Within(c, player, Radius))
                 .Sum(c => c.GetInventory().CountItems(name, quality, worldLevel));
         }
     }
