@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -169,17 +168,17 @@ public sealed class Plugin : BaseUnityPlugin
 
     private bool Usable(Container chest, Player player, bool requireOwner = false)
     {
-        if (chest == null || !allowedChests.Contains(Prefab(((Component)chest).gameObject))) return false;
-        var piece = ((Component)chest).GetComponent<Piece>(); var nview = ((Component)chest).GetComponent<ZNetView>();
+        if (chest == null || !allowedChests.Contains(Prefab(chest.gameObject))) return false;
+        var piece = chest.GetComponent<Piece>(); var nview = chest.GetComponent<ZNetView>();
         if (piece == null || !piece.IsPlacedByPlayer() || nview == null || !nview.IsValid() || (requireOwner && !nview.IsOwner())) return false;
         // Compares squared distances, so a 20 m radius is tested against 400.
-        if ((((Component)chest).transform.position - ((Component)player).transform.position).sqrMagnitude > Radius.Value * Radius.Value) return false;
+        if ((chest.transform.position - player.transform.position).sqrMagnitude > Radius.Value * Radius.Value) return false;
         // A chest open locally or flagged in use by another client is never drawn from.
         if (chest.IsInUse() || nview.GetZDO().GetInt(ZDOVars.s_inUse, 0) != 0) return false;
         if (!privateChests.Value && chest.m_privacy != Container.PrivacySetting.Public) return false;
         // Both the chest's own access check and the ward check must pass; personal chests reach
         // this point only when enabled.
-        return (bool)ChestAccess.Invoke(chest, [player.GetPlayerID()]) && PrivateArea.CheckAccess(((Component)chest).transform.position, 0f, false, true);
+        return (bool)ChestAccess.Invoke(chest, [player.GetPlayerID()]) && PrivateArea.CheckAccess(chest.transform.position, 0f, false, true);
     }
 
     private Container[] Chests(Player player, bool force)
