@@ -87,23 +87,23 @@ namespace MagicHammer
         /// Splits on commas, drops empty entries and ignores case, so " Wood, ,stone" gives {Wood,
         /// stone}.
         /// </summary>
-        internal static System.Collections.Generic.HashSet<string> ParseList(string text)
+        internal static HashSet<string> ParseList(string text)
         {
-            return new System.Collections.Generic.HashSet<string>(
+            return new HashSet<string>(
                 text.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0),
-                System.StringComparer.OrdinalIgnoreCase);
+                StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>
         /// Minimal INI reader. Later duplicate keys overwrite earlier ones, everything after # or ;
         /// in a value is cut off, and lines with no key before '=' are skipped.
         /// </summary>
-        internal static System.Collections.Generic.Dictionary<string, string>
-            ReadSection(System.Collections.Generic.IEnumerable<string> lines,
+        internal static Dictionary<string, string>
+            ReadSection(IEnumerable<string> lines,
                 string section)
         {
-            var result = new System.Collections.Generic.Dictionary<string, string>(
-                System.StringComparer.OrdinalIgnoreCase);
+            var result = new Dictionary<string, string>(
+                StringComparer.OrdinalIgnoreCase);
             bool active = false;
             foreach (var rawLine in lines)
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
@@ -65,17 +66,17 @@ namespace MagicHammer
         /// Matches both call and callvirt, because the game's IL may use either one for these
         /// instance methods.
         /// </summary>
-        internal static bool Calls(CodeInstruction instruction, System.Reflection.MethodInfo method)
+        internal static bool Calls(CodeInstruction instruction, MethodInfo method)
         {
             // Equals compares MethodInfo values, so it fails when the operand is a different
             // overload.
             return (instruction.opcode == OpCodes.Call || instruction.opcode == OpCodes.Callvirt) &&
                 Equals(instruction.operand, method);
         }
-        internal static readonly System.Reflection.MethodInfo CountOriginal =
+        internal static readonly MethodInfo CountOriginal =
             AccessTools.Method(typeof(Inventory), "CountItems",
             new[] { typeof(string), typeof(int), typeof(bool) });
-        internal static readonly System.Reflection.MethodInfo HaveOriginal =
+        internal static readonly MethodInfo HaveOriginal =
             AccessTools.Method(typeof(Inventory), "HaveItem",
             new[] { typeof(string), typeof(bool) });
     }
@@ -83,7 +84,7 @@ namespace MagicHammer
     [HarmonyPatch]
     internal static class RequirementsPatch
     {
-        static System.Reflection.MethodBase TargetMethod()
+        static MethodBase TargetMethod()
         {
             return AccessTools.Method(typeof(Player), "HaveRequirements",
                 new[] { typeof(Piece), typeof(Player.RequirementMode) });
@@ -123,7 +124,7 @@ namespace MagicHammer
     [HarmonyPatch]
     internal static class PlacementPatch
     {
-        static System.Reflection.MethodBase TargetMethod()
+        static MethodBase TargetMethod()
         {
             return AccessTools.Method(typeof(Player), "UpdatePlacement",
                 new[] { typeof(bool), typeof(float) });
@@ -169,7 +170,7 @@ namespace MagicHammer
     [HarmonyPatch]
     internal static class RequirementUiPatch
     {
-        static System.Reflection.MethodBase TargetMethod()
+        static MethodBase TargetMethod()
         {
             return AccessTools.Method(typeof(InventoryGui), "SetupRequirement");
         }
@@ -182,7 +183,7 @@ namespace MagicHammer
             {
                 // The other mod is matched by its type name and not by a type reference, so this
                 // assembly does not need to reference it.
-                var m = i.operand as System.Reflection.MethodInfo;
+                var m = i.operand as MethodInfo;
                 if (m != null && m.DeclaringType.FullName == "ReliableCrafting.Hooks" &&
                     m.Name == "UiCount")
                 {
