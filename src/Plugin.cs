@@ -254,9 +254,9 @@ public sealed class Plugin : BaseUnityPlugin
         var plan = Planning.Create(needed, Stocks(player, true));
         if (plan is null) return null;
         // Access is requested once per distinct chest, not once per withdrawal from it.
-        foreach (var chest in plan.Select(w => (Source)w.Stock.Tag).Where(s => s.Chest != null).GroupBy(s => s.Chest).Select(g => g.First()))
+        foreach (var source in plan.Select(w => (Source)w.Stock.Tag).Where(s => s.Chest != null).GroupBy(s => s.Chest).Select(g => g.First()))
         {
-            bool granted = requestChestAccess != null ? (bool)requestChestAccess.Invoke(null, [chest.Chest, player, Radius.Value]) : Usable(chest.Chest, player, true);
+            bool granted = requestChestAccess != null ? (bool)requestChestAccess.Invoke(null, [source.Chest, player, Radius.Value]) : Usable(source.Chest, player, true);
             if (!granted)
             {
                 // Marks that materials exist but access was refused, so Build does not also show

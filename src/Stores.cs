@@ -177,45 +177,45 @@ namespace MagicHammer
 
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
-            var r = new List<CodeInstruction>();
+            var result = new List<CodeInstruction>();
             int counts = 0;
-            foreach (var i in instructions)
+            foreach (var instruction in instructions)
             {
                 // The other mod is matched by its type name and not by a type reference, so this
                 // assembly does not need to reference it.
-                var m = i.operand as MethodInfo;
-                if (m != null && m.DeclaringType.FullName == "ReliableCrafting.Hooks" &&
-                    m.Name == "UiCount")
+                var method = instruction.operand as MethodInfo;
+                if (method != null && method.DeclaringType.FullName == "ReliableCrafting.Hooks" &&
+                    method.Name == "UiCount")
                 {
                     Hooks.CraftUiCount = (Func<Inventory, string, int, bool, bool, int>)
-                        Delegate.CreateDelegate(typeof(Func<Inventory, string, int, bool, bool, int>), m);
-                    i.opcode = OpCodes.Call;
-                    i.operand = AccessTools.Method(typeof(Hooks), "CombinedUiCount");
+                        Delegate.CreateDelegate(typeof(Func<Inventory, string, int, bool, bool, int>), method);
+                    instruction.opcode = OpCodes.Call;
+                    instruction.operand = AccessTools.Method(typeof(Hooks), "CombinedUiCount");
                     counts++;
                 }
-                else if (Hooks.Calls(i, Hooks.CountOriginal))
+                else if (Hooks.Calls(instruction, Hooks.CountOriginal))
                 {
                     // UiCount takes one more argument than CountItems, so the method's fourth
                     // argument is loaded just before the call. The labels and exception blocks
                     // move to this new first instruction so that jumps aimed at the original call
                     // still run the extra load.
                     var craft = new CodeInstruction(OpCodes.Ldarg_3);
-                    craft.labels.AddRange(i.labels);
-                    craft.blocks.AddRange(i.blocks);
-                    i.labels.Clear();
-                    i.blocks.Clear();
-                    r.Add(craft);
-                    i.opcode = OpCodes.Call;
-                    i.operand = AccessTools.Method(typeof(Hooks), "UiCount");
+                    craft.labels.AddRange(instruction.labels);
+                    craft.blocks.AddRange(instruction.blocks);
+                    instruction.labels.Clear();
+                    instruction.blocks.Clear();
+                    result.Add(craft);
+                    instruction.opcode = OpCodes.Call;
+                    instruction.operand = AccessTools.Method(typeof(Hooks), "UiCount");
                     counts++;
                 }
-                r.Add(i);
+                result.Add(instruction);
             }
             // Only one of the two forms is expected in the method; finding neither or both stops
             // the patch.
             if (counts != 1)
                 throw new InvalidOperationException("Unsupported build requirement UI IL layout.");
-            return r;
+            return result;
         }
     }
 
